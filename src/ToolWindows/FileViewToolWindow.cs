@@ -72,7 +72,7 @@ namespace FileView.ToolWindows
                 matchCaseOption ??= new WindowSearchBooleanOption(
                     "Match case",
                     "Match case",
-                    defaultValue: false);
+                    initialValue: false);
 
             public override IVsEnumWindowSearchOptions SearchOptionsEnum
             {
