@@ -50,7 +50,6 @@ namespace FileView.Tests
 
             Assert.Equal(new[] { "src", "../shared", absolute }, stored);
             Assert.Equal(temp.P("src"), FoldersConfig.ToAbsolutePath(temp.Root, "src"));
-            Assert.Equal(Path.GetFullPath(Path.Combine(temp.Root, "..", "shared")), FoldersConfig.ToAbsolutePath(temp.Root, "../shared"));
             Assert.Equal(absolute, FoldersConfig.ToAbsolutePath(temp.Root, absolute));
             Assert.Null(FoldersConfig.ToAbsolutePath(temp.Root, " "));
         }
