@@ -85,10 +85,10 @@ namespace FileView.Tests
         }
 
         /// <summary>A root loaded from disk, like FileViewControl.CreateRootItem and LoadRootAsync.</summary>
-        public static FileSystemItem Root(string path, IGitStatusResolver? git = null, bool showIgnoredFiles = false)
+        public static FileSystemItem Root(string path)
         {
-            var root = new FileSystemItem(path, true, null, false, new NoIcons(), git ?? GitStatusService.Instance, showsGitStatusGutter: false);
-            root.SetShowIgnoredFiles(showIgnoredFiles);
+            var root = new FileSystemItem(path, true, null, false, new NoIcons(), GitStatusService.Instance, showsGitStatusGutter: false);
+            root.SetShowIgnoredFiles(false);
             root.RefreshGitStatus();
             Load(root);
             root.IsExpanded = true;
