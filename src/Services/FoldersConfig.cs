@@ -87,13 +87,12 @@ namespace FileView.Services
             // absent directory.
             Directory.CreateDirectory(baseRoot);
 
-            // Entries are deduplicated case-insensitively and sorted, so the saved file is stable
-            // and diffs stay small regardless of add order.
+            // Entries are deduplicated case-insensitively and keep the caller's order, so the
+            // roots load back in the order the user arranged them.
             var list = relativePaths
                 .Where(p => !string.IsNullOrWhiteSpace(p))
                 .Select(p => p.Replace('\\', '/'))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
-                .OrderBy(p => p, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
             var doc = new FoldersDocument { Folders = list };

@@ -65,13 +65,14 @@ namespace FileView.Tests
         }
 
         [Fact]
-        public void Config_writing_sorts_deduplicates_and_uses_forward_slashes()
+        public void Config_writing_keeps_order_deduplicates_and_uses_forward_slashes()
         {
             using var temp = new TempFolder();
 
             FoldersConfig.SaveRelativePaths(temp.Root, new[] { @"lib\b", "App", "lib/b", "", "app" });
 
-            Assert.Equal(new[] { "App", "lib/b" }, FoldersConfig.LoadRelativePaths(temp.Root));
+            // The user's order is kept, so the roots come back in the order they were shown.
+            Assert.Equal(new[] { "lib/b", "App" }, FoldersConfig.LoadRelativePaths(temp.Root));
             Assert.DoesNotContain("\\", File.ReadAllText(temp.P(".folders.json")));
         }
 
