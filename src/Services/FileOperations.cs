@@ -345,7 +345,8 @@ namespace FileView.Services
                         if (VsShellUtilities.IsDocumentOpen(ServiceProvider.GlobalProvider, openPath,
                             Guid.Empty, out _, out _, out IVsWindowFrame? frame) && frame != null)
                         {
-                            // NoSave: the caller has already committed to deleting, renaming or moving this.
+                            // 0x10400 is FRAMECLOSE_PromptSave: the user is asked to save unsaved
+                            // edits before the frame closes.
                             frame.CloseFrame(0x10400u);
                             closedAny = true;
                         }
