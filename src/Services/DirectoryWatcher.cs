@@ -41,6 +41,7 @@ namespace FileView.Services
         private DispatcherTimer _debounceTimer;
         private CancellationTokenSource _refreshCts;
         private bool _refreshScheduled;
+        private bool _restartWatcher;
         private bool _refreshAll;
         private bool _disposed;
         private readonly HashSet<string> _pendingDirs = new(StringComparer.OrdinalIgnoreCase);
@@ -200,6 +201,8 @@ namespace FileView.Services
         {
             lock (_gate)
             {
+                // A restart asked for while a post is pending is kept for that post to carry out.
+                _restartWatcher |= restartWatcher;
                 // The flag allows only one dispatcher post at a time; later events just add to the
                 // pending state under the lock.
                 if (_refreshScheduled)
@@ -213,11 +216,14 @@ namespace FileView.Services
             // Marshalled onto the UI thread, where the debounce timer lives.
             _dispatcher.BeginInvoke(new Action(() =>
             {
+                bool restart;
                 lock (_gate)
                 {
                     // The flag is cleared before the timer restarts, so events that arrive during
                     // the wait schedule another restart.
                     _refreshScheduled = false;
+                    restart = _restartWatcher;
+                    _restartWatcher = false;
                 }
 
                 if (_disposed)
@@ -225,7 +231,7 @@ namespace FileView.Services
                     return;
                 }
 
-                if (restartWatcher)
+                if (restart)
                 {
                     DisposeWatcher();
                     CreateWatcher();
