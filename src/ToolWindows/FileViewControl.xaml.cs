@@ -1129,6 +1129,8 @@ namespace FileView.ToolWindows
 
         private async Task AddAdditionalRootAsync(string folderPath)
         {
+            // The solution the folder is added to, so a scan that outlives it adds nothing.
+            var baseRootPath = _baseRootPath;
             var absolute = await Task.Run(() =>
             {
                 var full = Path.GetFullPath(folderPath);
@@ -1172,6 +1174,13 @@ namespace FileView.ToolWindows
             await gitTask;
 
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
+            // Closing or switching the solution during the scan leaves another tree and another
+            // .folders.json in place, which must not receive this folder.
+            if (!string.Equals(baseRootPath, _baseRootPath, StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
+
             // Duplicate checks above ran before the awaits; the list is only mutated after
             // returning to the main thread.
             _additionalAbsoluteRoots.Add(absolute);
