@@ -1632,11 +1632,22 @@ namespace FileView.ToolWindows
                 {
                     ToggleSelection(item);
                     _selectionAnchor = item;
-                    // After a ctrl-click that deselects, the tree's focused selection is left as
-                    // it was rather than pointing at the removed item.
+                    // After a ctrl-click that deselects, the tree's selection moves off the removed
+                    // item, to the last item still selected or to none, so commands don't act on it.
                     if (item.IsMultiSelected)
                     {
                         item.IsSelected = true;
+                    }
+                    else if (item.IsSelected)
+                    {
+                        if (_selection.LastOrDefault() is { } remaining)
+                        {
+                            remaining.IsSelected = true;
+                        }
+                        else
+                        {
+                            item.IsSelected = false;
+                        }
                     }
                 }
             }
