@@ -224,21 +224,18 @@ namespace FileView.ToolWindows
             internal void CompleteSearch(CancellationTokenSource cts)
             {
                 // A reference check, not a null check: a newer search's source must not be dropped
-                // from the pane.
-                if (ReferenceEquals(searchCts, cts))
-                {
-                    searchCts = null;
-                }
+                // from the pane. The check and the clear are one atomic step, because BeginSearch
+                // runs on the search thread while this may run on the main thread.
+                Interlocked.CompareExchange(ref searchCts, null, cts);
                 cts.Dispose();
             }
 
             // Best-effort cancellation; safe to call when nothing is in flight.
             internal void CancelSearch()
             {
-                CancellationTokenSource cts = searchCts;
-                // The field is detached before Cancel runs, so a callback that starts a new search
-                // cannot have its source cancelled or cleared.
-                searchCts = null;
+                // The field is detached atomically before Cancel runs, so a callback that starts a
+                // new search cannot have its source cancelled or cleared.
+                CancellationTokenSource cts = Interlocked.Exchange(ref searchCts, null);
                 if (cts == null)
                 {
                     return;
