@@ -345,9 +345,8 @@ namespace FileView.Services
                         if (VsShellUtilities.IsDocumentOpen(ServiceProvider.GlobalProvider, openPath,
                             Guid.Empty, out _, out _, out IVsWindowFrame? frame) && frame != null)
                         {
-                            // 0x10400 is FRAMECLOSE_PromptSave: the user is asked to save unsaved
-                            // edits before the frame closes.
-                            frame.CloseFrame(0x10400u);
+                            // The user is asked to save unsaved edits before the frame closes.
+                            frame.CloseFrame((uint)__FRAMECLOSE.FRAMECLOSE_PromptSave);
                             closedAny = true;
                         }
                     }

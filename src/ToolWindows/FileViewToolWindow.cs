@@ -57,7 +57,7 @@ namespace FileView.ToolWindows
                 BitmapImageMoniker = KnownMonikers.FolderOpened;
 
                 // Toolbar from the package's command table, shown at the top.
-                ToolBar = new System.ComponentModel.Design.CommandID(PackageGuids.FileView, 0x1000);
+                ToolBar = new System.ComponentModel.Design.CommandID(PackageGuids.FileView, PackageIds.FileViewToolbar);
                 // The toolbar id must match a toolbar defined in the package command table under
                 // the FileView GUID.
                 ToolBarLocation = (int)VSTWT_LOCATION.VSTWT_TOP;
@@ -170,7 +170,7 @@ namespace FileView.ToolWindows
                         await ex.LogAsync();
                         // Any unexpected failure is reported to the shell as E_FAIL; cancellation
                         // is not treated as a failure.
-                        ErrorCode = unchecked((int)0x80004005); // E_FAIL
+                        ErrorCode = VSConstants.E_FAIL;
                         SearchResults = 0u;
                     }
                     finally
