@@ -1007,7 +1007,7 @@ namespace FileView.ToolWindows
             _preSearchExpanded ??= CaptureExpandedPaths();
 
             // Search runs off the UI thread; the tree walk below must stay on it.
-            var matchPaths = await Task.Run(() => FileSearch.Find(rootPaths, trimmed, matchCase, 1000, cancellationToken), cancellationToken);
+            var matchPaths = await Task.Run(() => FileSearch.Find(rootPaths, trimmed, matchCase, FileSearch.DefaultMaxResults, cancellationToken), cancellationToken);
             FileSearch.BuildVisibility(matchPaths, rootPaths, out var visiblePaths, out var expandPaths);
 
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
