@@ -2030,10 +2030,10 @@ namespace FileView.ToolWindows
                     : System.Text.Encoding.Default.GetString(bytes);
             }
 
-            if (raw is byte[] bytes2)
+            if (raw is byte[] byteArray)
             {
                 // Byte arrays are always read as UTF-16, with no length check.
-                return System.Text.Encoding.Unicode.GetString(bytes2);
+                return System.Text.Encoding.Unicode.GetString(byteArray);
             }
 
             return raw?.ToString();
